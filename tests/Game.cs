@@ -1,6 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -33,6 +36,20 @@ namespace Mariee.Tests
 
         internal string Log => output.ToString();
         internal static string Cfg => File.ReadAllText(Path.Combine("BepInEx", "config", "modder.repo.mariee.cfg"));
+
+        internal static MarieeAI Bride => EnemyDirector.instance.enemiesSpawned
+            .Select(ep => ep ? ep.GetComponentInChildren<MarieeAI>(true) : null).FirstOrDefault(a => a);
+
+        internal static PlayerAvatar Player(string name) =>
+            UnityEngine.Object.FindObjectsOfType<PlayerAvatar>().First(p => p.playerName == name);
+
+        /// The position printed right after the marker, the last time it was printed.
+        internal static Vector3 At(string log, string marker)
+        {
+            string s = log.Substring(log.LastIndexOf(marker, StringComparison.Ordinal) + marker.Length);
+            float[] v = s.Substring(1, s.IndexOf(')') - 1).Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3(v[0], v[1], v[2]);
+        }
 
         /// A private field of the mod, read as the tests need it.
         internal static T Get<T>(object o, string field) =>
