@@ -37,6 +37,23 @@ namespace Mariee.Tests
         internal string Log => output.ToString();
         internal static string Cfg => File.ReadAllText(Path.Combine("BepInEx", "config", "modder.repo.mariee.cfg"));
 
+        /// The example level, P1 (this machine) in the hall, and her spawned by the debug key 4 m
+        /// north of P1, facing P1 and still rising.
+        internal static Game Hall(string cfg = "")
+        {
+            var g = new Game("[Debug]\nEnableSpawnKey = true\n[Spawn]\nPoolWeight = 0\n" + cfg);
+            g.Run("player P1 0 0 21", "level", "wait 1", "look P1 0 1 30", "key F3", "wait 0.1");
+            return g;
+        }
+
+        /// Hall, once she has thrown her bouquet at P1 and P1 holds it.
+        internal static Game Chosen(string cfg = "")
+        {
+            Game g = Hall(cfg);
+            Assert.Contains("P1 touched the bouquet: chosen.", g.Run("wait 3"));
+            return g;
+        }
+
         internal static MarieeAI Bride => EnemyDirector.instance.enemiesSpawned
             .Select(ep => ep ? ep.GetComponentInChildren<MarieeAI>(true) : null).FirstOrDefault(a => a);
 
