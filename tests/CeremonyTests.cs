@@ -11,19 +11,10 @@ namespace Mariee.Tests
     {
         private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
 
-        /// Chosen, then caught: the ceremony has begun and the victim is in place.
-        private static Game Caught(string cfg = "")
-        {
-            Game g = Game.Chosen(cfg);
-            Assert.Contains("Takes P1 to her chapel", g.Run("wait 3"));
-            Assert.True(Game.Get<bool>(Game.Bride, "victimPlaced"));
-            return g;
-        }
-
         [Fact]
         public void SheTakesTheChosenToHerChapelWalksTheAisleAndKissesInFiveParts()
         {
-            Game g = Caught("[Ceremony]\nKissDamage = 12\nVanishAfter = 5\n");
+            Game g = Game.Caught("[Ceremony]\nKissDamage = 12\nVanishAfter = 5\n");
             MarieeAI ai = Game.Bride;
             PlayerAvatar p1 = Game.Player("P1");
             Assert.Equal(90, p1.playerHealth.health);
@@ -49,7 +40,7 @@ namespace Mariee.Tests
         [Fact]
         public void TheKissNeverTakesTheVictimBelowOneHealth()
         {
-            Game g = Caught();
+            Game g = Game.Caught();
             PlayerAvatar p1 = Game.Player("P1");
             p1.playerHealth.health = 6;
             Game.Bride.GetComponent<PhotonView>().Receive("MarieeKissRPC", PhotonNetwork.LocalPlayer, U.Id(p1), 8);
@@ -63,7 +54,7 @@ namespace Mariee.Tests
         [InlineData(1.9f, true)]
         public void ATeammateWithinRescueRangeFreesTheVictim(float distance, bool freed)
         {
-            Game g = Caught();
+            Game g = Game.Caught();
             Vector3 body = Game.Player("P1").tumble.transform.position;
             string log = g.Run($"player P2 {F(body.x + distance)} {F(body.y - 0.9f)} {F(body.z)}", "wait 0.02");
             Assert.Equal(freed, log.Contains("The victim was rescued."));
@@ -74,7 +65,7 @@ namespace Mariee.Tests
         [Fact]
         public void AHeavyHitDuringTheCeremonyFreesTheVictim()
         {
-            Game g = Caught();
+            Game g = Game.Caught();
             string log = g.Run("hit 5 6", "wait 0.02");
             Assert.Contains("Hit by Prop during the ceremony: the victim is free.", log);
             Assert.Contains("[ui] P1 is free!", log);

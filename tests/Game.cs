@@ -23,6 +23,8 @@ namespace Mariee.Tests
             if (cfg != null) File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "modder.repo.mariee.cfg"), cfg);
             Directory.SetCurrentDirectory(dir);
             Console.SetOut(output);
+            // The language is worked out anew, not kept from the game before.
+            typeof(Lang).GetField("codeAt", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, -99f);
             Host = new Host(level ?? File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "level.txt")), seed);
         }
 
@@ -39,18 +41,27 @@ namespace Mariee.Tests
 
         /// The example level, P1 (this machine) in the hall, and her spawned by the debug key 4 m
         /// north of P1, facing P1 and still rising.
-        internal static Game Hall(string cfg = "")
+        internal static Game Hall(string cfg = "", bool online = false)
         {
             var g = new Game("[Debug]\nEnableSpawnKey = true\n[Spawn]\nPoolWeight = 0\n" + cfg);
-            g.Run("player P1 0 0 21", "level", "wait 1", "look P1 0 1 30", "key F3", "wait 0.1");
+            g.Run(online ? "online" : "#", "player P1 0 0 21", "level", "wait 1", "look P1 0 1 30", "key F3", "wait 0.1");
             return g;
         }
 
         /// Hall, once she has thrown her bouquet at P1 and P1 holds it.
-        internal static Game Chosen(string cfg = "")
+        internal static Game Chosen(string cfg = "", bool online = false)
         {
-            Game g = Hall(cfg);
+            Game g = Hall(cfg, online);
             Assert.Contains("P1 touched the bouquet: chosen.", g.Run("wait 3"));
+            return g;
+        }
+
+        /// Chosen, then caught: the ceremony has begun and the victim is in place.
+        internal static Game Caught(string cfg = "", bool online = false)
+        {
+            Game g = Chosen(cfg, online);
+            Assert.Contains("Takes P1 to her chapel", g.Run("wait 3"));
+            Assert.True(Get<bool>(Bride, "victimPlaced"));
             return g;
         }
 
