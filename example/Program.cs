@@ -173,7 +173,6 @@ public class Host
             return;
         }
         PhotonNetwork.InRoom = true;
-        Console.WriteLine("Hosting a multiplayer room.");
     }
 
     // ---- the level ----
@@ -235,7 +234,6 @@ public class Host
         }
         lg.LevelPathPoints.AddRange(root.GetComponentsInChildren<LevelPoint>());
         lg.Generated = true;
-        Console.WriteLine("Level generated: " + lg.LevelPathPoints.Count + " path points.");
     }
 
     private static GameObject Make(string name, Transform parent, Vector3 pos)
