@@ -74,7 +74,7 @@ public class Host
         switch (w[0].ToLowerInvariant())
         {
             case "player": Join(w[1], V(w, 2)); break;
-            case "move": case "look": case "pose": Player(w); break;
+            case "move": case "look": case "pose": Act(w); break;
             case "key": Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true)); break;
             case "wait": Wait(N(w[1])); break;
             case "level": Generate(); break;
@@ -136,7 +136,7 @@ public class Host
         players[name] = p;
     }
 
-    private void Player(string[] w)
+    private void Act(string[] w)
     {
         if (!players.TryGetValue(w[1], out PlayerAvatar p))
         {

@@ -27,7 +27,7 @@ public class PlayerAvatar : MonoBehaviour
 
 public class PlayerHealth : MonoBehaviour
 {
-    public int health = 100, maxHealth = 100;
+    public int health = 100;
 
     public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtEffect = true)
     {

@@ -172,7 +172,6 @@ namespace UnityEngine
         public const float Rad2Deg = 180f / PI;
 
         public static float Clamp(float v, float min, float max) { return v < min ? min : v > max ? max : v; }
-        public static int Clamp(int v, int min, int max) { return v < min ? min : v > max ? max : v; }
         public static float Clamp01(float v) { return Clamp(v, 0f, 1f); }
         public static float Min(float a, float b) { return a < b ? a : b; }
         public static int Min(int a, int b) { return a < b ? a : b; }
@@ -181,7 +180,6 @@ namespace UnityEngine
         public static float Abs(float v) { return Math.Abs(v); }
         public static float Sign(float v) { return v >= 0f ? 1f : -1f; }
         public static float Sin(float v) { return (float)Math.Sin(v); }
-        public static float Cos(float v) { return (float)Math.Cos(v); }
         public static float Exp(float v) { return (float)Math.Exp(v); }
         public static float Atan2(float y, float x) { return (float)Math.Atan2(y, x); }
         public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
@@ -240,12 +238,6 @@ namespace UnityEngine
         {
             Encapsulate(b.min);
             Encapsulate(b.max);
-        }
-
-        public bool Contains(Vector3 p)
-        {
-            Vector3 lo = min, hi = max;
-            return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
         }
     }
 }

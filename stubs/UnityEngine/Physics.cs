@@ -45,7 +45,7 @@ namespace UnityEngine
         public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(true); } }
 
         /// <summary>The world box around the collider's local box, as placed by its transform.</summary>
-        public virtual Bounds bounds { get { return Physics.WorldBox(transform, new Bounds(center, LocalSize)); } }
+        public Bounds bounds { get { return Physics.WorldBox(transform, new Bounds(center, LocalSize)); } }
     }
 
     public class BoxCollider : Collider
@@ -64,13 +64,6 @@ namespace UnityEngine
     {
         public float radius = 0.5f, height = 2f;
         protected override Vector3 LocalSize { get { return new Vector3(2f * radius, Math.Max(height, 2f * radius), 2f * radius); } }
-    }
-
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh;
-        protected override Vector3 LocalSize { get { return sharedMesh ? sharedMesh.bounds.size : Vector3.zero; } }
-        public override Bounds bounds { get { return Physics.WorldBox(transform, sharedMesh ? sharedMesh.bounds : default); } }
     }
 
     public class Rigidbody : Component
@@ -129,7 +122,6 @@ namespace UnityEngine
     public static class Physics
     {
         public static bool queriesHitBackfaces;
-        public static bool queriesHitTriggers = true;
 
         internal static Bounds WorldBox(Transform t, Bounds local)
         {
@@ -144,7 +136,7 @@ namespace UnityEngine
 
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool triggers = q != QueryTriggerInteraction.Ignore;
             foreach (Component c in Component.Live.ToArray())
                 if (c is Collider col && c && col.enabled && c.gameObject.activeInHierarchy
                     && (mask & (1 << c.gameObject.layer)) != 0 && (triggers || !col.isTrigger))

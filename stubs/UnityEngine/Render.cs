@@ -39,7 +39,6 @@ namespace UnityEngine
             set { while (triangles.Count < value) triangles.Add(new int[0]); triangles.RemoveRange(value, triangles.Count - value); }
         }
         public void SetTriangles(int[] t, int submesh) { triangles[submesh] = t; }
-        public int[] GetTriangles(int submesh) { return triangles[submesh]; }
 
         public void RecalculateBounds()
         {
@@ -57,8 +56,7 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         private readonly HashSet<string> keywords = new HashSet<string>();
-        public Material(Shader shader) { this.shader = shader; }
-        public Shader shader;
+        public Material(Shader shader) { }
         public Color color = Color.white;
         public void SetFloat(string property, float v) { values[property] = v; }
         public void SetColor(string property, Color c) { values[property] = c; }
@@ -156,7 +154,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length { get { return frequency > 0 ? (float)samples / frequency : 0f; } }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
