@@ -61,11 +61,9 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static T Instantiate<T>(T original) where T : Object
+        public static GameObject Instantiate(GameObject original)
         {
-            GameObject go = original is Component c ? c.gameObject : original as GameObject;
-            GameObject copy = go.Clone(go.transform.position, go.transform.rotation);
-            return original is Component oc ? (T)(Object)copy.GetComponent(oc.GetType()) : (T)(Object)copy;
+            return original.Clone(original.transform.position, original.transform.rotation);
         }
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
@@ -86,7 +84,6 @@ namespace UnityEngine
         internal bool keep;
         public readonly Transform transform;
         public int layer;
-        public string tag = "Untagged";
         public bool activeSelf { get; private set; } = true;
 
         public GameObject(string name = "GameObject")
@@ -102,7 +99,6 @@ namespace UnityEngine
         {
             get { return activeSelf && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
         }
-        public GameObject gameObject { get { return this; } }
 
         public void SetActive(bool value)
         {
@@ -254,7 +250,7 @@ namespace UnityEngine
 
         private GameObject CopyTree(Transform parent, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(name) { layer = layer, tag = tag, activeSelf = activeSelf, hideFlags = hideFlags };
+            var copy = new GameObject(name) { layer = layer, activeSelf = activeSelf, hideFlags = hideFlags };
             map[this] = copy;
             map[transform] = copy.transform;
             if (parent != null)
@@ -307,7 +303,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
         public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
-        public string tag { get { return gameObject.tag; } }
 
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
