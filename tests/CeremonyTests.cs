@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Globalization;
-using System.Reflection;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
@@ -127,7 +126,7 @@ namespace Mariee.Tests
             Assert.Equal(MarieeAI.State.Leave, Game.Bride.state);
             huntsman.Spawn();
             MarieeAI ai = Game.Bride;
-            ai.GetType().GetMethod("Launch", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ai, new object[] { new Vector3(-1f, 1f, 17f), Vector3.back });
+            Game.Call<object>(ai, "Launch", new Vector3(-1f, 1f, 17f), Vector3.back);
             Assert.DoesNotContain("Married", g.Run("wait 1"));
         }
 

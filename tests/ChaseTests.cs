@@ -1,4 +1,3 @@
-using System.Reflection;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
@@ -7,9 +6,6 @@ namespace Mariee.Tests
 {
     public class ChaseTests
     {
-        private static T Call<T>(object o, string method, params object[] args) =>
-            (T)o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
-
         [Fact]
         public void SheThrowsAtThePlayerSheSeesNotThroughAWall()
         {
@@ -52,9 +48,9 @@ namespace Mariee.Tests
             Assert.Contains("P2 touched the bouquet: chosen.", log);
             // Thrown straight back, it passes through P1 for the immunity's time.
             MarieeAI ai = Game.Bride;
-            Assert.True(Call<bool>(ai, "Immune", Game.Player("P1")));
+            Assert.True(Game.Call<bool>(ai, "Immune", Game.Player("P1")));
             g.Run("wait 10");
-            Assert.False(Call<bool>(ai, "Immune", Game.Player("P1")));
+            Assert.False(Game.Call<bool>(ai, "Immune", Game.Player("P1")));
         }
 
         [Fact]
@@ -77,12 +73,12 @@ namespace Mariee.Tests
         {
             Game.Chosen();
             MarieeAI ai = Game.Bride;
-            Call<object>(ai, "Launch", new Vector3(0f, 1f, 19f), new Vector3(0f, -5f, 0f));
-            for (int i = 0; i < 20; i++) Call<object>(ai, "BouquetTick", 0.02f);
+            Game.Call<object>(ai, "Launch", new Vector3(0f, 1f, 19f), new Vector3(0f, -5f, 0f));
+            for (int i = 0; i < 20; i++) Game.Call<object>(ai, "BouquetTick", 0.02f);
             Assert.Equal(MarieeAI.Bq.Lying, Game.Get<MarieeAI.Bq>(ai, "bq"));
             Assert.Equal(0f, Game.Get<Vector3>(ai, "bqPos").y, 3);
-            Call<object>(ai, "Launch", new Vector3(2.5f, 1.5f, 22f), new Vector3(10f, 0f, 0f));
-            for (int i = 0; i < 3; i++) Call<object>(ai, "BouquetTick", 0.02f);
+            Game.Call<object>(ai, "Launch", new Vector3(2.5f, 1.5f, 22f), new Vector3(10f, 0f, 0f));
+            for (int i = 0; i < 3; i++) Game.Call<object>(ai, "BouquetTick", 0.02f);
             Assert.Equal(MarieeAI.Bq.Flying, Game.Get<MarieeAI.Bq>(ai, "bq"));
             Assert.True(Game.Get<Vector3>(ai, "bqVel").x < -3f, "it bounced back off the wall at 35% of its speed");
         }
@@ -134,7 +130,7 @@ namespace Mariee.Tests
         {
             Game g = Game.Hall();
             g.Run("move P1 0 0 " + z, "pose P1 " + pose);
-            Assert.Equal(seen, Call<bool>(Game.Bride, "Perceives", Game.Player("P1")));
+            Assert.Equal(seen, Game.Call<bool>(Game.Bride, "Perceives", Game.Player("P1")));
         }
 
         [Fact]

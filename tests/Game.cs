@@ -79,6 +79,10 @@ namespace Mariee.Tests
             return new Vector3(v[0], v[1], v[2]);
         }
 
+        /// A private method of the mod, called as the tests need it.
+        internal static T Call<T>(object o, string method, params object[] args) =>
+            (T)o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
+
         /// A private field of the mod, read as the tests need it.
         internal static T Get<T>(object o, string field) =>
             (T)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -27,7 +26,7 @@ namespace Mariee.Tests
             g.Run("wait 1");
             Transform p2 = Game.Player("P2").transform;
             Near(p2.position + Vector3.up * 1.05f + p2.right * 0.3f + p2.forward * 0.25f, bouquet.position);
-            ai.GetType().GetMethod("Land", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ai, new object[] { new Vector3(0f, 0f, 19f) });
+            Game.Call<object>(ai, "Land", new Vector3(0f, 0f, 19f));
             g.Run("wait 0.02");
             Near(new Vector3(0f, 0.09f, 19f), bouquet.position);
         }
