@@ -137,7 +137,7 @@ namespace UnityEngine
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {
             bool triggers = q != QueryTriggerInteraction.Ignore;
-            foreach (Component c in Component.Live.ToArray())
+            foreach (Component c in Component.Live)
                 if (c is Collider col && c && col.enabled && c.gameObject.activeInHierarchy
                     && (mask & (1 << c.gameObject.layer)) != 0 && (triggers || !col.isTrigger))
                     yield return col;
