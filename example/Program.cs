@@ -177,7 +177,7 @@ public class Host
 
     // ---- the level ----
 
-    /// <summary>A new scene built from the level file; the director draws its enemies once it is generated.</summary>
+    /// <summary>A new scene built from the level file, generated a frame later; the director then draws its enemies.</summary>
     private void Generate()
     {
         Engine.LoadScene();
@@ -233,6 +233,8 @@ public class Host
             }
         }
         lg.LevelPathPoints.AddRange(root.GetComponentsInChildren<LevelPoint>());
+        // As in the game, the new level shows one frame not yet generated.
+        Engine.Step(Frame);
         lg.Generated = true;
     }
 

@@ -19,8 +19,6 @@ namespace Mariee
         internal static float AisleLen = 3f;
 
         private static readonly List<Light> candles = new List<Light>();
-        /// How many of the candles, at the head of the list, are candelabra lights.
-        private static int candelabra;
         internal static AudioSource OrganSrc;
         internal static Sound OrganLoop;
         private static Light organLight;
@@ -116,7 +114,6 @@ namespace Mariee
             }
 
             // The two altar lights always go in, after the candelabra lights.
-            candelabra = candles.Count;
             candles.Add(Lamp(new Vector3(-0.52f, 1.5f, 0.05f), new Color(1f, 0.6f, 0.28f), 2.5f, 0.6f));
             candles.Add(Lamp(new Vector3(0.52f, 1.5f, 0.05f), new Color(1f, 0.6f, 0.28f), 2.5f, 0.6f));
 
@@ -284,7 +281,7 @@ namespace Mariee
                 // The candelabra lights get the brighter base, the altar lights after them 0.6. A
                 // candle swings between 82% and 100% of its base, and 1.35 times that during the
                 // ceremony, up to 1.3 × 1.35 ≈ 1.76.
-                float baseI = i < candelabra ? 1.3f : 0.6f;
+                float baseI = i < candles.Count - 2 ? 1.3f : 0.6f;
                 l.intensity = baseI * (ceremony ? 1.35f : 1f) * (0.82f + 0.18f * Mathf.PerlinNoise(t * 7f + i * 3.1f, i));
             }
 

@@ -1160,7 +1160,7 @@ namespace Mariee
                     }
                     // She wails only at the actual holder, not at the previous one during the
                     // catch delay.
-                    if (Time.time >= wailReady && tgt == chosen && Near(tgt, Plugin.CfgWailRange.Value) && Sees(tgt))
+                    if (Time.time >= wailReady && tgt == chosen && Near(tgt, Plugin.CfgWailRange.Value) && !Lost && Sees(tgt))
                     {
                         SetState(State.Wail);
                         break;

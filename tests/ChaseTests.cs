@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
@@ -176,6 +177,15 @@ namespace Mariee.Tests
             Assert.InRange(Vector3.Distance(from, ai.transform.position), 2.5f, 3.6f);
             g.Run("move P1 0 0 12");
             Assert.Equal(15f, Until(g, ai, MarieeAI.State.Wail) - pursue, 1);
+        }
+
+        [Fact]
+        public void OutOfHerSightButInWailRangeSheWailsAtMostOnce()
+        {
+            Game g = Game.Chosen("[Bride]\nSpeed = 0.3\n");
+            g.Run("move P1 0 0 5", "wait 6", "pose P1 crawl");
+            g.Run("move P1 0 0 " + (Game.Bride.transform.position.z - 9.7f).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            Assert.InRange(Regex.Matches(g.Run("wait 5"), @"\[sound\] wail").Count, 0, 1);
         }
     }
 }

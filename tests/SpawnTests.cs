@@ -26,11 +26,16 @@ namespace Mariee.Tests
         public void BonusCopyComesFourSecondsInAwayFromThePlayers(int chance, bool copy)
         {
             var g = new Game("[Spawn]\nPoolWeight = 0\nBonusChance = " + chance + "\n");
-            g.Run("player P1 0 0 -2", "level", "wait 3.9");
-            Assert.Null(Game.Bride);
-            Assert.Equal(copy, g.Run("wait 0.5").Contains("Bonus copy spawned at"));
-            Assert.Equal(copy, Game.Bride != null);
-            if (copy) Assert.True(Vector3.Distance(Game.At(g.Log, "Bonus copy spawned at "), new Vector3(0f, 0f, -2f)) >= Plugin.MinPlayerDistance);
+            g.Run("player P1 0 0 -2");
+            // A second level in the same game waits and rolls anew.
+            for (int level = 0; level < 2; level++)
+            {
+                g.Run("level", "wait 3.9");
+                Assert.Null(Game.Bride);
+                Assert.Equal(copy, g.Run("wait 0.5").Contains("Bonus copy spawned at"));
+                Assert.Equal(copy, Game.Bride != null);
+                if (copy) Assert.True(Vector3.Distance(Game.At(g.Log, "Bonus copy spawned at "), new Vector3(0f, 0f, -2f)) >= Plugin.MinPlayerDistance);
+            }
         }
 
         [Fact]
