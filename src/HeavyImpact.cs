@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace Mariee
 {
-    /// On her body: a grab object heavy and fast enough that hits her is passed to her brain.
+    /// On her body: passes to her brain each hit by a grab object that is heavy and fast enough.
     internal class HeavyImpact : MonoBehaviour
     {
         internal static float MinMass = 2f;

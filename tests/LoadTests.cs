@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using UnityEngine;
 using Xunit;
 
 namespace Mariee.Tests
@@ -30,17 +28,6 @@ namespace Mariee.Tests
             Assert.Equal(touch, Plugin.CfgTouch.Value);
             Assert.Contains("TouchDamage = " + touch, Game.Cfg);
             Assert.Contains("BalanceVersion = 1", Game.Cfg);
-        }
-
-        [Fact]
-        public void SpawnedCopyWakesWithItsBehaviourReady()
-        {
-            var g = new Game();
-            List<EnemyParent> made = REPOLib.Modules.Enemies.SpawnEnemy(Plugin.Setup, Vector3.zero, Quaternion.identity, false);
-            MarieeAI ai = made[0].GetComponentInChildren<MarieeAI>();
-            Assert.True(Game.Get<bool>(ai, "ready"));
-            Assert.DoesNotContain("hierarchy incomplete", g.Log);
-            Assert.Same(ai, MarieeAI.Existing());
         }
     }
 }

@@ -17,10 +17,13 @@ namespace Mariee.Tests
             PhotonView.Sent += record;
             try
             {
-                Game g = Game.Caught(online: true);
+                Game g = Game.Chosen(online: true);
                 MarieeAI master = Game.Bride;
-                var (state, bq, cer) = (master.state, Game.Get<MarieeAI.Bq>(master, "bq"), Game.Get<object>(master, "cer"));
+                int held = sent.Count;
+                Assert.Contains("Takes P1 to her chapel", g.Run("wait 3"));
                 int inCeremony = sent.Count;
+                while (Game.Get<object>(master, "cer").ToString() != "Vows") g.Host.Wait(0.02f);
+                int inVows = sent.Count;
                 Assert.Contains("The ceremony is over.", g.Run("wait 14"));
 
                 foreach (var (method, _, args) in sent)
@@ -37,10 +40,16 @@ namespace Mariee.Tests
                 MarieeAI copy = UnityEngine.Object.Instantiate(Plugin.Prefab).GetComponentInChildren<MarieeAI>();
                 PhotonView view = copy.GetComponent<PhotonView>();
                 PlayerAvatar p1 = Game.Player("P1");
-                int from = g.Log.Length, health = p1.playerHealth.health;
-                for (int i = 0; i < inCeremony; i++)
-                    if (sent[i].Target != RpcTarget.MasterClient) view.Receive(sent[i].Method, PhotonNetwork.MasterClient, sent[i].Args);
-                Assert.Equal((state, bq, cer), (copy.state, Game.Get<MarieeAI.Bq>(copy, "bq"), Game.Get<object>(copy, "cer")));
+                int from = g.Log.Length, health = p1.playerHealth.health, replayed = 0;
+                void Replay(int to)
+                {
+                    for (; replayed < to; replayed++)
+                        if (sent[replayed].Target != RpcTarget.MasterClient) view.Receive(sent[replayed].Method, PhotonNetwork.MasterClient, sent[replayed].Args);
+                }
+                Replay(held);
+                Assert.Equal((MarieeAI.Bq.Held, p1), (Game.Get<MarieeAI.Bq>(copy, "bq"), Game.Get<PlayerAvatar>(copy, "chosen")));
+                Replay(inCeremony);
+                Assert.Equal(MarieeAI.State.Ceremony, copy.state);
                 Assert.Same(p1, Game.Get<PlayerAvatar>(copy, "victim"));
                 Assert.True(MarieeAI.CeremonyActive);
                 string log = g.Log.Substring(from);
@@ -48,9 +57,10 @@ namespace Mariee.Tests
                 Assert.Contains("[ui] The Bride is walking you down the aisle...", log);
                 view.Receive("MarieeStateRPC", new Photon.Realtime.Player(2), (int)MarieeAI.State.Seek);
                 Assert.Equal(MarieeAI.State.Ceremony, copy.state);
+                Replay(inVows);
+                Assert.Equal("Vows", Game.Get<object>(copy, "cer").ToString());
 
-                for (int i = inCeremony; i < sent.Count; i++)
-                    if (sent[i].Target != RpcTarget.MasterClient) view.Receive(sent[i].Method, PhotonNetwork.MasterClient, sent[i].Args);
+                Replay(sent.Count);
                 Assert.Equal(MarieeAI.State.Leave, copy.state);
                 Assert.False(MarieeAI.CeremonyActive);
                 Assert.Null(Game.Get<PlayerAvatar>(copy, "victim"));

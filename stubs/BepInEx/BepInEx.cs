@@ -19,11 +19,9 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

@@ -16,7 +16,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction a) { listeners.Add(a); }
-        public void RemoveListener(UnityAction a) { listeners.Remove(a); }
         public void Invoke() { foreach (UnityAction a in listeners.ToArray()) a(); }
     }
 }
