@@ -154,7 +154,7 @@ internal static class ChapelRoom
         {
             foreach (Piece pc in Pieces(mod))
             {
-                if (!pc.Plain || !pc.HasB || !pc.T || !pc.T.gameObject.activeInHierarchy) continue;
+                if (!pc.Plain || !pc.HasB || !pc.T || !pc.T.gameObject.activeInHierarchy && !hidden.Contains(pc.T.gameObject)) continue;
                 if (Structural.IsMatch(pc.Name)) continue;
                 // Inside the site; low enough to walk on or to clutter the glance
                 Bounds b = pc.B;
@@ -184,7 +184,7 @@ internal static class ChapelRoom
                     foreach (Piece pc in Pieces(mod))
                     {
                         if (chosen.Contains(pc) || (!pc.Plain && !pc.Lit)) continue;
-                        if (!pc.HasB || !pc.T || !pc.T.gameObject.activeInHierarchy) continue;
+                        if (!pc.HasB || !pc.T || !pc.T.gameObject.activeInHierarchy && !hidden.Contains(pc.T.gameObject)) continue;
                         Bounds b = pc.B;
                         for (int i = 0; i < have; i++)
                         {

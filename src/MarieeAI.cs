@@ -1266,7 +1266,7 @@ namespace Mariee
         private void MarieeStateRPC(int s, PhotonMessageInfo info = default(PhotonMessageInfo))
         {
             if (!SemiFunc.MasterOnlyRPC(info)) return;
-            if (s != (int)state) ApplyState((State)s);
+            if (s != (int)state || s == (int)State.Spawn) ApplyState((State)s);
         }
 
         private void ApplyState(State s)

@@ -209,7 +209,7 @@ namespace Mariee
 
             RarityPreset rare = ScriptableObject.CreateInstance<RarityPreset>();
             rare.name = NAME + " Rarity";
-            rare.chance = Mathf.Max(1f, CfgPoolWeight.Value);
+            rare.chance = CfgPoolWeight.Value;
             rare.hideFlags = HideFlags.DontUnloadUnusedAsset;
             Setup.rarityPreset = rare;
 

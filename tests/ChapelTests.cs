@@ -106,6 +106,8 @@ namespace Mariee.Tests
             Assert.Equal(1, planFixed);
             Assert.Equal(new[] { "0.00,0.00,0.00:2.0", "0.00,0.00,0.00:2.1", "0.00,0.00,0.00:2.2" }, plan.OrderBy(p => p));
             Assert.Equal(3, ChapelRoom.Apply(plan));
+            // Planned again for the same site, the pieces hidden by the last batch stay in the plan.
+            Assert.Equal(3, ChapelRoom.Apply(ChapelRoom.Plan(altar, Vector3.left, 10f, 2.9f, 2.9f, out _)));
             Assert.Equal(new[] { "Board", "Pillar" }, UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Select(r => r.name).OrderBy(n => n));
         }
     }

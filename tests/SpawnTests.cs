@@ -39,6 +39,14 @@ namespace Mariee.Tests
         }
 
         [Fact]
+        public void PoolWeightZeroNeverDrawsHer()
+        {
+            var g = new Game("[Spawn]\nPoolWeight = 0\n");
+            g.Run("player P1 0 0 -2");
+            for (int level = 0; level < 200; level++) Assert.DoesNotContain("Spawned at", g.Run("level", "wait 0.02"));
+        }
+
+        [Fact]
         public void SpawnKeySpawnsHerAheadFacingThePlayerThenBringsHer()
         {
             var g = new Game("[Debug]\nEnableSpawnKey = true\n[Spawn]\nPoolWeight = 0\n");
