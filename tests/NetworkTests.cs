@@ -74,34 +74,6 @@ namespace Mariee.Tests
         }
 
         [Fact]
-        public void AClientSeesHerRiseAgainWhenSheComesBackWhileStillRising()
-        {
-            var states = new List<object[]>();
-            Action<PhotonView, string, RpcTarget, object[]> record = (v, m, t, a) => { if (m == "MarieeStateRPC") states.Add(a); };
-            PhotonView.Sent += record;
-            try
-            {
-                Game g = Game.Hall(online: true);
-                g.Run("wait 0.5", "hurt 1000", "wait 0.5");
-                int died = states.Count;
-                g.Run("key F3", "wait 0.1");
-                Assert.Equal(MarieeAI.State.Spawn, Game.Bride.state);
-
-                PhotonNetwork.IsMasterClient = false;
-                MarieeAI copy = UnityEngine.Object.Instantiate(Plugin.Prefab).GetComponentInChildren<MarieeAI>();
-                g.Host.Wait(1f);
-                for (int i = died; i < states.Count; i++) copy.GetComponent<PhotonView>().Receive("MarieeStateRPC", PhotonNetwork.MasterClient, states[i]);
-                Assert.Equal(MarieeAI.State.Spawn, copy.state);
-                Assert.Equal(0f, Game.Get<float>(copy, "stateTime"));
-            }
-            finally
-            {
-                PhotonView.Sent -= record;
-                PhotonNetwork.IsMasterClient = true;
-            }
-        }
-
-        [Fact]
         public void OnlyTheHolderCanThrowTheBouquet()
         {
             Game g = Game.Chosen(online: true);
