@@ -154,9 +154,7 @@ namespace Mariee
         private readonly Dictionary<string, Vector3> pose = new Dictionary<string, Vector3>();
         private float sink;
 
-        /// <summary>
-        /// MarieeEventRPC matches these values as literals; keep the two in step.
-        /// </summary>
+        /// <summary>The events that MarieeEventRPC plays on every client.</summary>
         private const int EV_CHIME = 1, EV_THROW = 2, EV_PURIFY = 3, EV_TOUCH = 5, EV_MARRY = 6, EV_RETRIEVE = 7, EV_WAIL = 8, EV_FREED = 9, EV_GIVEUP = 10;
 
         private int FloorHoles(Vector3 altar, Vector3 fwd, float len, float half, float floorY, out bool stripHole)
@@ -1310,7 +1308,7 @@ namespace Mariee
             Color purple = new Color(0.6f, 0.8f, 1f);
             switch (ev)
             {
-                case 1:
+                case EV_CHIME:
                     Snd.Play(Sounds.Chime, pl ? pl.transform.position + Vector3.up * 1f : mid, 1f, 1f);
                     if (pl && pl.isLocal)
                     {
@@ -1318,28 +1316,28 @@ namespace Mariee
                         reminderTimer = 20f;
                     }
                     break;
-                case 2: Snd.Play(Sounds.Throw, bqPos, 0.8f, 1f); break;
-                case 7:
+                case EV_THROW: Snd.Play(Sounds.Throw, bqPos, 0.8f, 1f); break;
+                case EV_RETRIEVE:
                     Snd.Play(Sounds.Vanish, bqPos, 0.5f, 1.4f);
                     Snd.Play(Sounds.Chime, mid, 0.5f, 0.8f);
                     break;
-                case 3:
+                case EV_PURIFY:
                     Snd.Play(Sounds.Purify, bqPos, 1f, 1f);
                     SemiFunc.UIFocusText(Lang.M("purify"), Color.white, purple, 4f);
                     break;
-                case 5:
+                case EV_TOUCH:
                     Snd.Play(Sounds.Touch, pl ? pl.transform.position + Vector3.up * 1f : mid, 1f, 1f);
                     if (pl && pl.isLocal) U.Shake(pl.transform.position, 8f, 0.6f, 0f, 5f);
                     break;
-                case 8:
+                case EV_WAIL:
                     Snd.Play(Sounds.Wail, mid, 1f, 1f);
                     U.Shake(mid, 4f, Plugin.CfgWailTime.Value, 3f, 16f);
                     break;
-                case 9:
+                case EV_FREED:
                     Snd.Play(Sounds.Chime, pl ? pl.transform.position : mid, 0.8f, 1.3f);
                     if (pl) SemiFunc.UIFocusText(Lang.M("freed", new object[] { pl.playerName }), Color.white, purple, 3f);
                     break;
-                case 10:
+                case EV_GIVEUP:
                     Snd.Play(Sounds.Sob, mid, 1f, 0.9f);
                     break;
             }
@@ -1747,7 +1745,7 @@ namespace Mariee
             {
                 GameObject lg = new GameObject("Mariee Ribbon");
                 ribbon = lg.AddComponent<LineRenderer>();
-                ribbon.sharedMaterial = Kit.Materials[5];
+                ribbon.sharedMaterial = Kit.Materials[PrefabBuilder.M_GHOST];
                 ribbon.positionCount = 12;
                 ribbon.widthMultiplier = 0.035f;
                 ribbon.numCapVertices = 2;
