@@ -25,7 +25,7 @@ namespace Mariee
         {
             // Destroyed brides compare equal to null through Unity's overload and are pruned
             // before use.
-            All.RemoveAll(delegate (MarieeAI a) { return a == null; });
+            All.RemoveAll(a => a == null);
             return All.Count > 0 ? All[0] : null;
         }
 
@@ -34,7 +34,7 @@ namespace Mariee
         private EnemyHealth health;
         private EnemyRigidbody erb;
         private Transform visuals;
-        private readonly Dictionary<string, Transform> J = new Dictionary<string, Transform>();
+        private readonly Dictionary<string, Transform> bones = new Dictionary<string, Transform>();
         private Transform model;
         private Transform particles;
         private Light ghostLight;
@@ -163,7 +163,7 @@ namespace Mariee
             Quaternion rot = Quaternion.LookRotation(fwd, Vector3.up);
             float l = Mathf.Clamp(len, 3f, 8f);
             float w = Mathf.Max(0.3f, half - 0.15f);
-            int few = 0;
+            int holes = 0;
 
             // A 0.5 m grid over the aisle, with length clamped to 3–8 m and 0.15 m of margin at
             // each side. The +0.01 keeps the last row and column despite float drift.
@@ -174,16 +174,16 @@ namespace Mariee
                         // A hole in the band x ∈ [-1.5, 1.7] rejects the spot at once. Holes
                         // outside it are only counted. For a 1.5 m half-width, w = 1.35, so every
                         // sample lies in the band.
-                        if (x >= -1.5f && x <= 1.7f) { stripHole = true; return few; }
-                        few++;
+                        if (x >= -1.5f && x <= 1.7f) { stripHole = true; return holes; }
+                        holes++;
                     }
 
             // These points must be solid even if the grid missed them. One of them is the arrival
             // point (-0.3, l-0.45) that StartCeremony uses.
             Vector3[] essential = { new Vector3(0f, 0f, 0.6f), new Vector3(-0.3f, 0f, l - 0.45f), new Vector3(0.45f, 0f, l - 0.45f), new Vector3(0.45f, 0f, 1.2f) };
             foreach (Vector3 p in essential)
-                if (!Solid(altar + rot * p, floorY)) { stripHole = true; return few; }
-            return few;
+                if (!Solid(altar + rot * p, floorY)) { stripHole = true; return holes; }
+            return holes;
         }
 
         private bool Solid(Vector3 q, float floorY)
@@ -212,7 +212,7 @@ namespace Mariee
 
                 Vector3 truck = U.TruckPos();
                 float best = float.MinValue;
-                int rejScore = 0, rejHoles = 0, rejStrip = 0;
+                int bestObstacles = 0, bestPieces = 0, rejStrip = 0;
                 float[] rays = new float[16];
 
                 for (int attempt = 0; attempt < 90; attempt++)
@@ -260,26 +260,25 @@ namespace Mariee
                         if (score <= best) continue;
 
                         // The altar goes at the far end of the longer side.
-                        int narrow = rays[i] >= rays[i + 8] ? i : i + 8;
-                        Vector3 fwd = Quaternion.Euler(0f, narrow * 22.5f, 0f) * Vector3.forward;
+                        int far = rays[i] >= rays[i + 8] ? i : i + 8;
+                        Vector3 fwd = Quaternion.Euler(0f, far * 22.5f, 0f) * Vector3.forward;
                         bool stripHole;
                         // The altar sits 0.6 m before the wall and the aisle faces back into the
                         // room. With rays of 5 and 3, the altar is 4.4 m out and the aisle is 7.1
                         // m long.
-                        int weak = FloorHoles(floor + fwd * (rays[narrow] - 0.6f), -fwd, len - 0.9f, half, floor.y, out stripHole);
+                        int holes = FloorHoles(floor + fwd * (rays[far] - 0.6f), -fwd, len - 0.9f, half, floor.y, out stripHole);
                         if (stripHole) { rejStrip++; continue; }
-                        score -= weak * 3f;
+                        score -= holes * 3f;
                         if (score <= best) continue;
 
-                        int few, rough;
-                        few = ChapelRoom.Survey(floor + fwd * (rays[narrow] - 0.6f), -fwd, len - 0.9f, half, headroom, out rough);
-                        score -= rough * 12f + few * 1.5f;
+                        int pieces = ChapelRoom.Survey(floor + fwd * (rays[far] - 0.6f), -fwd, len - 0.9f, half, headroom, out int obstacles);
+                        score -= obstacles * 12f + pieces * 1.5f;
                         if (score <= best) continue;
                         best = score;
                         // These hold the winning spot's survey counts, which are only logged.
-                        rejScore = rough;
-                        rejHoles = few;
-                        chPos = floor + fwd * (rays[narrow] - 0.6f);
+                        bestObstacles = obstacles;
+                        bestPieces = pieces;
+                        chPos = floor + fwd * (rays[far] - 0.6f);
                         chFwd = -fwd;
                         chLen = len - 0.9f;
                         chHalf = half;
@@ -292,7 +291,7 @@ namespace Mariee
 
                 int leftover;
                 chClear = ChapelRoom.Plan(chPos, chFwd, chLen, chHalf, chCeil, out leftover);
-                Plugin.Log.LogInfo("[Mariee] Chapel room chosen (" + chClear.Length + " pieces of furniture to clear, " + leftover + " fixed obstacles; survey " + rejHoles + "/" + rejScore + ").");
+                Plugin.Log.LogInfo("[Mariee] Chapel room chosen (" + chClear.Length + " pieces of furniture to clear, " + leftover + " fixed obstacles; survey " + bestPieces + "/" + bestObstacles + ").");
                 chapelLevel = lvl;
             }
 
@@ -501,7 +500,7 @@ namespace Mariee
 
         private void BrideThrow(PlayerAvatar target)
         {
-            Vector3 hand = J["hand_r"].position;
+            Vector3 hand = bones["hand_r"].position;
             Vector3 tgt = U.Body(target) + Vector3.up * 0.2f;
             float dist = Vector3.Distance(hand, tgt);
             // The flight time scales with distance (9 m takes 1 s) and is clamped to 0.45–1.3 s.
@@ -839,7 +838,7 @@ namespace Mariee
             if (on && p)
             {
                 if (p.isLocal) SemiFunc.UIFocusText(Lang.M("victim"), Color.white, new Color(0.6f, 0.8f, 1f), 4f);
-                else SemiFunc.UIFocusText(Lang.M("others", new object[] { p.playerName }), Color.white, new Color(0.6f, 0.8f, 1f), 4f);
+                else SemiFunc.UIFocusText(Lang.M("others", p.playerName), Color.white, new Color(0.6f, 0.8f, 1f), 4f);
             }
         }
 
@@ -1305,14 +1304,14 @@ namespace Mariee
             if (!SemiFunc.MasterOnlyRPC(info)) return;
             Vector3 mid = erb.transform.position + Vector3.up * 1.4f;
             PlayerAvatar pl = U.Find(viewId);
-            Color purple = new Color(0.6f, 0.8f, 1f);
+            Color paleBlue = new Color(0.6f, 0.8f, 1f);
             switch (ev)
             {
                 case EV_CHIME:
                     Snd.Play(Sounds.Chime, pl ? pl.transform.position + Vector3.up * 1f : mid, 1f, 1f);
                     if (pl && pl.isLocal)
                     {
-                        SemiFunc.UIFocusText(Lang.M("chosen", new object[] { Plugin.CfgThrowKey.Value }), Color.white, purple, 4f);
+                        SemiFunc.UIFocusText(Lang.M("chosen", Plugin.CfgThrowKey.Value), Color.white, paleBlue, 4f);
                         reminderTimer = 20f;
                     }
                     break;
@@ -1323,7 +1322,7 @@ namespace Mariee
                     break;
                 case EV_PURIFY:
                     Snd.Play(Sounds.Purify, bqPos, 1f, 1f);
-                    SemiFunc.UIFocusText(Lang.M("purify"), Color.white, purple, 4f);
+                    SemiFunc.UIFocusText(Lang.M("purify"), Color.white, paleBlue, 4f);
                     break;
                 case EV_TOUCH:
                     Snd.Play(Sounds.Touch, pl ? pl.transform.position + Vector3.up * 1f : mid, 1f, 1f);
@@ -1335,7 +1334,7 @@ namespace Mariee
                     break;
                 case EV_FREED:
                     Snd.Play(Sounds.Chime, pl ? pl.transform.position : mid, 0.8f, 1.3f);
-                    if (pl) SemiFunc.UIFocusText(Lang.M("freed", new object[] { pl.playerName }), Color.white, purple, 3f);
+                    if (pl) SemiFunc.UIFocusText(Lang.M("freed", pl.playerName), Color.white, paleBlue, 3f);
                     break;
                 case EV_GIVEUP:
                     Snd.Play(Sounds.Sob, mid, 1f, 0.9f);
@@ -1348,7 +1347,7 @@ namespace Mariee
         {
             if (!SemiFunc.MasterOnlyRPC(info)) return;
             Snd.Play(Sounds.Purify, erb.transform.position + Vector3.up * 1f, 1f, 1.1f);
-            SemiFunc.UIFocusText(Lang.M("marry", new object[] { LocalName(otherView, fallback) }), Color.white, new Color(1f, 0.8f, 0.9f), 4f);
+            SemiFunc.UIFocusText(Lang.M("marry", LocalName(otherView, fallback)), Color.white, new Color(1f, 0.8f, 0.9f), 4f);
         }
 
         /// <summary>The other enemy's name as this client shows it, localized where possible.
@@ -1389,7 +1388,7 @@ namespace Mariee
             if (model)
             {
                 foreach (Transform o in model.GetComponentsInChildren<Transform>(true))
-                    if (Array.IndexOf(ModelLayout.Parts, o.name) >= 0) J[o.name] = o;
+                    if (Array.IndexOf(ModelLayout.Parts, o.name) >= 0) bones[o.name] = o;
                 ghostLight = model.GetComponentInChildren<Light>(true);
                 Transform ws = model.Find("Bride Whisper");
                 whisperSrc = ws ? ws.GetComponent<AudioSource>() : null;
@@ -1415,7 +1414,7 @@ namespace Mariee
             losMask = (int)SemiFunc.LayerMaskGetVisionObstruct() & ~self & ~LayerMask.GetMask("Player", "PhysGrabObject", "Enemy");
             // Floor and bouquet rays also pass through every prop and trigger layer.
             worldMask = (int)SemiFunc.LayerMaskGetVisionObstruct() & ~self & ~props;
-            ready = model && erb && J.Count >= 10;
+            ready = model && erb && bones.Count >= 10;
             if (!ready) Plugin.Log.LogError("MarieeAI: hierarchy incomplete, behaviour disabled.");
             // She is listed even when not ready.
             All.Add(this);
@@ -1584,7 +1583,7 @@ namespace Mariee
             if ((reminderTimer -= dt) <= 0f)
             {
                 reminderTimer = 20f;
-                SemiFunc.UIFocusText(Lang.M("remind", new object[] { Plugin.CfgThrowKey.Value }), Color.white, new Color(0.6f, 0.8f, 1f), 3f);
+                SemiFunc.UIFocusText(Lang.M("remind", Plugin.CfgThrowKey.Value), Color.white, new Color(0.6f, 0.8f, 1f), 3f);
             }
             // Key presses are ignored while text input is active or the catch delay runs.
             if (!Input.GetKeyDown(Plugin.CfgThrowKey.Value) || Time.time < throwReadyAt || !SemiFunc.NoTextInputsActive()) return;
@@ -1622,8 +1621,8 @@ namespace Mariee
                     // The cross product gives the axis that tips her up vector towards world up.
                     // Only pitch and roll spin are damped, so yaw stays free.
                     Vector3 want = Vector3.Cross(up, Vector3.up);
-                    Vector3 yAvel = rb.angularVelocity;
-                    rb.AddTorque(want * 60f - new Vector3(yAvel.x, 0f, yAvel.z) * 10f, ForceMode.Acceleration);
+                    Vector3 spin = rb.angularVelocity;
+                    rb.AddTorque(want * 60f - new Vector3(spin.x, 0f, spin.z) * 10f, ForceMode.Acceleration);
                 }
                 if (state == State.Ceremony && U.Valid(victim) && victim.tumble && Chapel.Root)
                 {
@@ -1696,7 +1695,7 @@ namespace Mariee
             switch (bq)
             {
                 case Bq.Bride:
-                    if (J.TryGetValue("hand_r", out hand))
+                    if (bones.TryGetValue("hand_r", out hand))
                     {
                         bt.position = hand.TransformPoint(new Vector3(0f, -0.085f, 0.03f));
                         bt.rotation = hand.rotation * Quaternion.Euler(90f, 0f, 0f);
@@ -1762,7 +1761,7 @@ namespace Mariee
             bindGo.transform.rotation = Quaternion.Euler(0f, t * 25f, 0f);
 
             Transform from;
-            if (ribbon && J.TryGetValue("hand_l", out from))
+            if (ribbon && bones.TryGetValue("hand_l", out from))
             {
                 Vector3 a = from.position;
                 Vector3 b = vp;
@@ -1777,7 +1776,7 @@ namespace Mariee
 
         // ---------------- animation ----------------
 
-        private void P(string j, float x, float y = 0f, float z = 0f)
+        private void SetPose(string j, float x, float y = 0f, float z = 0f)
         {
             pose[j] = new Vector3(x, y, z);
         }
@@ -1803,21 +1802,21 @@ namespace Mariee
             // The pose is rebuilt every frame; later Blend calls override earlier ones for the
             // same joint.
             pose.Clear();
-            P("body", 4f + 10f * walk, 0f, 3f * Mathf.Sin(t * 0.7f));
-            P("upperarm_l", -38f - 10f * walk + 4f * Mathf.Sin(t * 1.1f), 0f, 14f);
-            P("forearm_l", -40f, 0f, 0f);
-            P("hand_l", -10f, 0f, 0f);
-            P("upperarm_r", -52f - 8f * walk + 4f * Mathf.Sin(t * 1.3f + 1f), 0f, -6f);
-            P("forearm_r", -34f, 0f, 0f);
-            P("hand_r", 10f, 0f, 0f);
-            P("veil", -6f * walk, 0f, 4f * Mathf.Sin(t * 0.9f));
+            SetPose("body", 4f + 10f * walk, 0f, 3f * Mathf.Sin(t * 0.7f));
+            SetPose("upperarm_l", -38f - 10f * walk + 4f * Mathf.Sin(t * 1.1f), 0f, 14f);
+            SetPose("forearm_l", -40f, 0f, 0f);
+            SetPose("hand_l", -10f, 0f, 0f);
+            SetPose("upperarm_r", -52f - 8f * walk + 4f * Mathf.Sin(t * 1.3f + 1f), 0f, -6f);
+            SetPose("forearm_r", -34f, 0f, 0f);
+            SetPose("hand_r", 10f, 0f, 0f);
+            SetPose("veil", -6f * walk, 0f, 4f * Mathf.Sin(t * 0.9f));
             float jaw = 4f + 3f * Mathf.Abs(Mathf.Sin(t * 1.7f));
 
             PlayerAvatar lookAt = state == State.Throw ? throwTarget : (state == State.Ceremony ? victim : chosen);
             float wantYaw = 12f * Mathf.Sin(t * 0.4f);
             float wantPitch = 10f;
             Transform hd;
-            if (U.Valid(lookAt) && J.TryGetValue("head", out hd))
+            if (U.Valid(lookAt) && bones.TryGetValue("head", out hd))
             {
                 Vector3 loc = visuals.InverseTransformDirection(U.Body(lookAt) + Vector3.up * 0.5f - hd.position);
                 wantYaw = Mathf.Clamp(Mathf.Atan2(loc.x, loc.z) * Mathf.Rad2Deg, -60f, 60f);
@@ -1826,7 +1825,7 @@ namespace Mariee
             }
             headYaw = U.Damp(headYaw, wantYaw, 4f, dt);
             headPitch = U.Damp(headPitch, wantPitch, 4f, dt);
-            P("head", headPitch, headYaw, 8f * Mathf.Sin(t * 0.5f));
+            SetPose("head", headPitch, headYaw, 8f * Mathf.Sin(t * 0.5f));
             if (chosen && state == State.Pursue)
             {
                 Blend("upperarm_l", -75f, 0f, 10f, 0.7f);
@@ -1927,7 +1926,7 @@ namespace Mariee
                     break;
             }
 
-            P("jaw", jaw, 0f, 0f);
+            SetPose("jaw", jaw, 0f, 0f);
 
             // Leaving: she sinks into the ground over 1.3 s while her light fades.
             sink = state == State.Leave ? Mathf.MoveTowards(sink, 1f, dt / 1.3f) : 0f;
@@ -1937,7 +1936,7 @@ namespace Mariee
             foreach (KeyValuePair<string, Vector3> kv in pose)
             {
                 Transform bone;
-                if (J.TryGetValue(kv.Key, out bone)) bone.localRotation = Quaternion.Euler(kv.Value);
+                if (bones.TryGetValue(kv.Key, out bone)) bone.localRotation = Quaternion.Euler(kv.Value);
             }
             model.localPosition = new Vector3(0f, -0.18f + dy, 0f);
             if (ghostLight)

@@ -17,7 +17,7 @@ namespace Mariee.Tests
             g.Run("wait 0.5");
             Assert.True(ai.transform.parent.Find("Visuals/BrideModel").localPosition.y < -0.5f, "she rises from the floor");
             Transform bouquet = Game.Get<GameObject>(ai, "bouquetGo").transform;
-            Near(Game.Get<Dictionary<string, Transform>>(ai, "J")["hand_r"].TransformPoint(new Vector3(0f, -0.085f, 0.03f)), bouquet.position);
+            Near(Game.Get<Dictionary<string, Transform>>(ai, "bones")["hand_r"].TransformPoint(new Vector3(0f, -0.085f, 0.03f)), bouquet.position);
             g.Run("wait 3");
             Assert.Same(Camera.main.transform, bouquet.parent);
             g.Run("player P2 -1 0 16", "look P1 -1 2 16", "wait 1", "key G", "wait 0.1");
@@ -36,7 +36,7 @@ namespace Mariee.Tests
         {
             Game g = Game.Caught();
             MarieeAI ai = Game.Bride;
-            Dictionary<string, Transform> bones = Game.Get<Dictionary<string, Transform>>(ai, "J");
+            Dictionary<string, Transform> bones = Game.Get<Dictionary<string, Transform>>(ai, "bones");
             GameObject bind = Game.Get<GameObject>(ai, "bindGo");
             LineRenderer ribbon = Game.Get<LineRenderer>(ai, "ribbon");
             Assert.True(bind.activeSelf && ribbon.gameObject.activeSelf);
