@@ -1411,9 +1411,9 @@ namespace Mariee
             // rays. Default stays in.
             int self = own & ~LayerMask.GetMask("Default");
             // Players, grab objects and enemies don't hide a player from her sight.
-            losMask = (int)SemiFunc.LayerMaskGetVisionObstruct() & ~self & ~LayerMask.GetMask("Player", "PhysGrabObject", "Enemy");
+            losMask = SemiFunc.LayerMaskGetVisionObstruct() & ~self & ~LayerMask.GetMask("Player", "PhysGrabObject", "Enemy");
             // Floor and bouquet rays also pass through every prop and trigger layer.
-            worldMask = (int)SemiFunc.LayerMaskGetVisionObstruct() & ~self & ~props;
+            worldMask = SemiFunc.LayerMaskGetVisionObstruct() & ~self & ~props;
             ready = model && erb && bones.Count >= 10;
             if (!ready) Plugin.Log.LogError("MarieeAI: hierarchy incomplete, behaviour disabled.");
             // She is listed even when not ready.

@@ -143,10 +143,10 @@ namespace Mariee
             balance = c.Bind("Internal", "BalanceVersion", 0, new ConfigDescription(
                 "Do not edit: lets an update move the values you never changed to its new defaults.",
                 null));
-            if (balance.Value < 1)
+            if (balance.Value < BalanceVersion)
             {
                 Rebalance(CfgTouch, 50);
-                balance.Value = 1;
+                balance.Value = BalanceVersion;
             }
 
             HeavyImpact.MinMass = CfgHeavyMass.Value;

@@ -117,10 +117,10 @@ namespace Mariee
             Snd.Source(model, "Bride Whisper", 2f, 14f);   // she whispers when you are near her
 
             // Brain
-            ((Component)s.Controller).gameObject.AddComponent<MarieeAI>();
+            s.Controller.gameObject.AddComponent<MarieeAI>();
 
             // reacts to heavy props hitting her
-            ((Component)s.Rigidbody).gameObject.AddComponent<HeavyImpact>();
+            s.Rigidbody.gameObject.AddComponent<HeavyImpact>();
 
             return s.Prefab;
         }
