@@ -86,9 +86,9 @@ namespace Mariee
             {
                 // -1 is the left bank and +1 the right. With len 8 the rows sit at z 2.35, 3.75,
                 // 5.15 and 6.55, which is eight pews. With len 3 there is only the row at 2.35.
-                for (int side2 = -1; side2 <= 1; side2 += 2)
+                for (int bank = -1; bank <= 1; bank += 2)
                 {
-                    if (!Place("pew", new Vector3(nave * side2, 0f, z), 180f, 1f, onlyIfFree: true)) skipped++;
+                    if (!Place("pew", new Vector3(nave * bank, 0f, z), 180f, 1f, onlyIfFree: true)) skipped++;
                 }
             }
 

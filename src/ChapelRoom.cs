@@ -411,7 +411,7 @@ internal static class ChapelRoom
             int cut = key.IndexOf(':');
             if (cut <= 0) continue;
             string[] oc = key.Substring(0, cut).Split(',');
-            if (oc.Length != 3 || !F(oc[0], out float ox) || !F(oc[1], out float oy) || !F(oc[2], out float oz)) continue;
+            if (oc.Length != 3 || !ParseFloat(oc[0], out float ox) || !ParseFloat(oc[1], out float oy) || !ParseFloat(oc[2], out float oz)) continue;
             var origin = new Vector3(ox, oy, oz);
             Module owner = null;
             foreach (Module mod in mods)
@@ -452,7 +452,7 @@ internal static class ChapelRoom
     /// <summary>
     /// The invariant culture matches the format Key writes.
     /// </summary>
-    private static bool F(string s, out float v) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
+    private static bool ParseFloat(string s, out float v) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
     #region Object placement
     /// <summary>
     /// Moves loose props that stand inside the site, or over a removed piece, to the nearest free floor spot just

@@ -137,9 +137,8 @@ namespace Mariee
 
             // Both directions along the normal are tried, since it is not known which side of the
             // edge the floor lies on.
-            float[] keep = { 1.0f, -1.0f };
-            Vector3 nav = f;
-            foreach (float k in keep)
+            float[] sides = { 1.0f, -1.0f };
+            foreach (float k in sides)
             {
                 // A candidate is accepted only if there is navmesh within 0.5 m of it, it is
                 // within SpotHeight (0.6 m) of the last floor's height, and it lies more than 0.9
@@ -147,12 +146,9 @@ namespace Mariee
                 if (NavMesh.SamplePosition(edge.position + inward * (1.2f * k), out NavMeshHit m, 0.5f, NavMesh.AllAreas)
                     && Mathf.Abs(m.position.y - f.y) < SpotHeight
                     && (m.position - edge.position).magnitude > 0.9f)
-                {
-                    nav = m.position;
-                    break;
-                }
+                    return m.position;
             }
-            return nav;
+            return f;
         }
 
         private static bool OverFloor(Vector3 p, out Vector3 floor)

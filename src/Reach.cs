@@ -10,7 +10,7 @@ namespace Mariee
         internal const float HeavyMass = 4f;
 
         // A camera further than this from the player's body is not taken as the eye.
-        internal const float UnreachableNear = 3f;
+        internal const float MaxEyeDistance = 3f;
 
         // How long the player has to be there before it counts at all.
         internal const float UnreachableTime = 3f;
@@ -38,35 +38,35 @@ namespace Mariee
         {
             // While tumbling, the eye is taken 0.2 m above the tumble body.
             if (p.tumble && p.tumble.isTumbling)
-                return p.tumble.transform.position + UnityEngine.Vector3.up * 0.2f;
+                return p.tumble.transform.position + Vector3.up * 0.2f;
             if (p.isLocal)
             {
                 Camera cam = Camera.main;
                 if (cam) return cam.transform.position;
                 if (p.localCamera) return p.localCamera.transform.position;
             }
-            else if (p.clientCameraPosition != UnityEngine.Vector3.zero)
+            else if (p.clientCameraPosition != Vector3.zero)
                 return p.clientCameraPosition;
             // With no camera to go by, head height is 1.5 m, or 0.9 m crouching.
-            return p.transform.position + UnityEngine.Vector3.up * (p.isCrouching ? 0.9f : 1.5f);
+            return p.transform.position + Vector3.up * (p.isCrouching ? 0.9f : 1.5f);
         }
 
         /// Three aims on the player: the eye, the trunk and just above the feet.
         internal static Vector3[] Points(PlayerAvatar p)
         {
             Vector3 body = p.tumble && p.tumble.isTumbling
-                ? p.tumble.transform.position - UnityEngine.Vector3.up * 0.2f
+                ? p.tumble.transform.position - Vector3.up * 0.2f
                 : p.transform.position;
             Vector3 eye = Eye(p);
             // An eye lower than 0.3 m above the body, or more than 3 m from it, is replaced by a
             // point 1.5 m above the body.
-            if (eye.y < body.y + 0.3f || (eye - body).magnitude > UnreachableNear)
-                eye = body + UnityEngine.Vector3.up * 1.5f;
+            if (eye.y < body.y + 0.3f || (eye - body).magnitude > MaxEyeDistance)
+                eye = body + Vector3.up * 1.5f;
             // The same shared array comes back on every call, so the next call to Points
             // overwrites what a caller still holds.
             pts[0] = eye;
             pts[1] = Vector3.Lerp(body, eye, 0.55f);
-            pts[2] = body + UnityEngine.Vector3.up * 0.25f;
+            pts[2] = body + Vector3.up * 0.25f;
             return pts;
         }
 
@@ -96,7 +96,6 @@ namespace Mariee
             {
                 Physics.queriesHitBackfaces = backfaces;
             }
-            bool hit = false;
             for (int i = 0; i < n; i++)
             {
                 Collider c = hits[i].collider;
@@ -110,10 +109,9 @@ namespace Mariee
                 if (grab && (!grab.rb || grab.rb.mass < HeavyMass)) continue;
                 if (grab && grab.playerGrabbing.Count > 0) continue;
                 if (ignore != null && grab && ignore(grab)) continue;
-                hit = true;
-                break;
+                return true;
             }
-            return hit;
+            return false;
         }
 
         /// Nothing solid lies between her and at least one of the aims.
@@ -135,7 +133,7 @@ namespace Mariee
             return false;
         }
 
-        private static readonly UnityEngine.Vector3[] pts = new UnityEngine.Vector3[3];
+        private static readonly Vector3[] pts = new Vector3[3];
         private static readonly RaycastHit[] hits = new RaycastHit[32];
     }
 }
