@@ -1710,11 +1710,11 @@ namespace Mariee
                     }
                     break;
                 case Bq.Flying:
-                    float lif = Time.time - bqLaunch;
+                    float air = Time.time - bqLaunch;
                     // Clients extrapolate the exact parabola from the last synced position and
                     // velocity. Their clock starts when the RPC arrives, so their path trails the
                     // master's by the latency.
-                    Vector3 pos = bqPos + bqVel * lif + 0.5f * G * lif * lif;
+                    Vector3 pos = bqPos + bqVel * air + 0.5f * G * air * air;
                     RaycastHit h;
                     // Clients clamp the drawn bouquet at walls between frames. The master draws
                     // its own simulated position.
