@@ -154,7 +154,7 @@ internal static class ChapelRoom
         {
             foreach (Piece pc in Pieces(mod))
             {
-                if (!pc.Plain || !pc.HasB || !pc.T || !pc.T.gameObject.activeInHierarchy && !hidden.Contains(pc.T.gameObject)) continue;
+                if (!pc.Plain || !pc.HasB || !Present(pc)) continue;
                 if (Structural.IsMatch(pc.Name)) continue;
                 // Inside the site; low enough to walk on or to clutter the glance
                 Bounds b = pc.B;
@@ -184,7 +184,7 @@ internal static class ChapelRoom
                     foreach (Piece pc in Pieces(mod))
                     {
                         if (chosen.Contains(pc) || (!pc.Plain && !pc.Lit)) continue;
-                        if (!pc.HasB || !pc.T || !pc.T.gameObject.activeInHierarchy && !hidden.Contains(pc.T.gameObject)) continue;
+                        if (!pc.HasB || !Present(pc)) continue;
                         Bounds b = pc.B;
                         for (int i = 0; i < have; i++)
                         {
@@ -222,6 +222,9 @@ internal static class ChapelRoom
         }
         return remove;
     }
+
+    /// <summary>The piece is still in the level: active, or hidden only by the last Apply.</summary>
+    private static bool Present(Piece pc) => pc.T && (pc.T.gameObject.activeInHierarchy || hidden.Contains(pc.T.gameObject));
 
     /// <summary>True if there is walkable ground just over the top of the bounds.</summary>
     private static bool WalkableTop(Bounds b)
