@@ -65,7 +65,7 @@ namespace Mariee
                         mats = new List<int>();
                         break;
                     case "v":
-                        verts.Add(new Vector3(F(w[1]), F(w[2]), F(w[3])));
+                        verts.Add(new Vector3(ParseFloat(w[1]), ParseFloat(w[2]), ParseFloat(w[3])));
                         break;
                     case "usemtl":
                         mats.Add(int.Parse(w[1], CultureInfo.InvariantCulture));
@@ -74,7 +74,7 @@ namespace Mariee
                     case "f":
                         // A polygon is a fan of triangles around its first corner.
                         for (int i = 2; i + 1 < w.Length; i++)
-                            subs[subs.Count - 1].AddRange(new[] { V(w[1]) - first, V(w[i]) - first, V(w[i + 1]) - first });
+                            subs[subs.Count - 1].AddRange(new[] { VertexIndex(w[1]) - first, VertexIndex(w[i]) - first, VertexIndex(w[i + 1]) - first });
                         break;
                 }
             }
@@ -82,9 +82,9 @@ namespace Mariee
             return parts;
         }
 
-        private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+        private static float ParseFloat(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
-        private static int V(string s) => int.Parse(s.Split('/')[0], CultureInfo.InvariantCulture) - 1;
+        private static int VertexIndex(string s) => int.Parse(s.Split('/')[0], CultureInfo.InvariantCulture) - 1;
 
         /// Her skeleton under `model`: each body part a transform named after it at its pivot, with
         /// its mesh hung below so that at rest it stands as built. The detached parts go to `props`.
